@@ -186,7 +186,6 @@ namespace WindowsApplication1
 			//
 			//Timer2
 			//
-			this.Timer2.Enabled = true;
 			this.Timer2.Interval = 1;
 			//
 			//Button1
@@ -824,9 +823,8 @@ namespace WindowsApplication1
 		private void Timer2_Tick(object sender, EventArgs e)
 		{
 			// Each tick arms a new burst of TextBox1 drops, and _drop_x counts the bursts left.
-			// With 3, 5 and 100, five bursts of 3 drops are armed, one every 100 ms. Timer2 starts
-			// enabled with _drop_x at 0, so its first tick after load arms one burst and then
-			// stops.
+			// With 3, 5 and 100, five bursts of 3 drops are armed, one every 100 ms. Timer2 runs
+			// only after Button2_Click enables it.
 			_drop_c = Convert.ToInt32(Math.Round(Conversion.Val(TextBox1.Text)));
 			_drop_x--;
 			if (_drop_x <= 0)
