@@ -690,7 +690,7 @@ namespace WindowsApplication1
 		private int _drop_c;
 		private int packet;
 		private int data;
-		private int d;
+		private long d;
 		private int p;
 		private DateTime time;
 		private int max;
@@ -698,48 +698,67 @@ namespace WindowsApplication1
 		private int data_0;
 		private int data_1;
 		private int data_2;
+		private UdpClient listener;
 
 		private void BeginListen()
 		{
-			// If the text is not numeric, Val yields 0 and the OS picks the listening port.
-			IPEndPoint source = new IPEndPoint(IPAddress.Any, Convert.ToInt32(Conversion.Val(txtSource.Text)));
-			UdpClient udp1 = new UdpClient(source);
-			// Port 0 lets the OS pick the local sending port. Connect fixes the remote end, so
-			// Send needs no endpoint.
-			IPEndPoint destination = new IPEndPoint(IPAddress.Any, 0);
-			UdpClient udp2 = new UdpClient(destination);
-			udp2.Connect(txtIp.Text, Convert.ToInt32(Conversion.Val(txtPort.Text)));
-			byte[] data = null;
-
-			// The loop condition is checked only after Receive returns, so after Stop the thread
-			// keeps blocking until one more datagram arrives, which is then handled before the
-			// sockets close.
-			do
+			UdpClient udp1 = null;
+			UdpClient udp2 = null;
+			try
 			{
-				data = udp1.Receive(ref source);
-				// While a drop burst is pending, datagrams are swallowed but still counted in the
-				// bandwidth and packet totals below.
-				if (_drop_c > 0)
+				// The text boxes are read on the window's thread, which owns them.
+				string[] fields = (string[])this.Invoke(new Func<string[]>(() => new string[] { txtSource.Text, txtIp.Text, txtPort.Text }));
+				// If the text is not numeric, Val yields 0 and the OS picks the listening port.
+				IPEndPoint source = new IPEndPoint(IPAddress.Any, Convert.ToInt32(Conversion.Val(fields[0])));
+				udp1 = new UdpClient(source);
+				this.listener = udp1;
+				// Port 0 lets the OS pick the local sending port. Connect fixes the remote end, so
+				// Send needs no endpoint.
+				IPEndPoint destination = new IPEndPoint(IPAddress.Any, 0);
+				udp2 = new UdpClient(destination);
+				udp2.Connect(fields[1], Convert.ToInt32(Conversion.Val(fields[2])));
+				byte[] data = null;
+
+				// Stop closes udp1, so a Receive that is still waiting ends with an exception and
+				// frees the port.
+				do
 				{
-					_drop_c--;
+					data = udp1.Receive(ref source);
+					// While a drop burst is pending, datagrams are swallowed but still counted in the
+					// bandwidth and packet totals below.
+					if (_drop_c > 0)
+					{
+						_drop_c--;
+					}
+					else
+					{
+						udp2.Send(data, data.Length);
+					}
+					// This counts bits, not bytes, and Timer1_Tick takes off what it read each 1000
+					// ms, so at the tick it holds bits per second. For example, 1000 datagrams of 128
+					// bytes in one second give 1,024,000 bits, shown as 1000 kbps.
+					System.Threading.Interlocked.Add(ref this.data, data.Length * 8);
+					System.Threading.Interlocked.Increment(ref this.packet);
 				}
-				else
-				{
-					udp2.Send(data, data.Length);
-				}
-				// This counts bits, not bytes, and Timer1_Tick clears it each 1000 ms, so at the
-				// tick it holds bits per second. For example, 1000 datagrams of 128 bytes in one
-				// second give 1,024,000 bits, shown as 1000 kbps.
-				this.data = this.data + data.Length * 8;
-				this.packet++;
+				while (!txtSource.Enabled);
 			}
-			while (!txtSource.Enabled);
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				// Stop takes udp1 out of listener before it closes it. The exception that follows
+				// only tells that, so it is not shown.
+				if (this.listener == udp1)
+				{
+					Interaction.MsgBox(ex.Message, MsgBoxStyle.OkOnly, null);
+				}
+				ProjectData.ClearProjectError();
+			}
 
 			//Close all
 			try
 			{
-				udp1.Close();
-				udp2.Close();
+				udp1?.Close();
+				udp2?.Close();
 			}
 			catch (Exception ex)
 			{
@@ -762,7 +781,7 @@ namespace WindowsApplication1
 				this.data_0 = Convert.ToInt32(Math.Round((this.data_1 + this.data_2) / 2d));
 
 				//Calcul de max cousume
-				this.d = this.d + this.data;
+				this.d = this.d + this.data_1;
 				// These are whole seconds since the last reset, measured on time of day only.
 				long elapsed = DateAndTime.DateDiff(DateInterval.Second, this.time, DateAndTime.TimeOfDay, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);
 				Label3.Text = Convert.ToString(elapsed) + " secounds";
@@ -797,8 +816,8 @@ namespace WindowsApplication1
 
 
 
-				//Reset bandwidth
-				this.data = 0;
+				//Reset bandwidth, keeping what the listener counted since it was read
+				System.Threading.Interlocked.Add(ref this.data, -this.data_1);
 			}
 			catch (Exception ex)
 			{
@@ -812,9 +831,9 @@ namespace WindowsApplication1
 
 		private void Button2_Click(object sender, EventArgs e)
 		{
-			// Timer2 takes its interval in milliseconds. Conversion.Val gives 0 for text that is
-			// not numeric.
-			Timer2.Interval =  Convert.ToInt32(Math.Round(Conversion.Val(TextBox3.Text)));
+			// Timer2 takes its interval in milliseconds, at least 1. Conversion.Val gives 0 for text
+			// that is not numeric.
+			Timer2.Interval =  Math.Max(1, Convert.ToInt32(Math.Round(Conversion.Val(TextBox3.Text))));
 			_drop_x = Convert.ToInt32(Math.Round(Conversion.Val(TextBox2.Text)));
 			Button2.Enabled = false;
 			Timer2.Enabled = true;
@@ -870,6 +889,8 @@ namespace WindowsApplication1
 				txtPort.Enabled = true;
 				txtSource.Enabled = true;
 				Button3.Text = "Start";
+				// This ends the listener thread's Receive and frees the port for the next Start.
+				System.Threading.Interlocked.Exchange(ref this.listener, null)?.Close();
 			}
 		}
 	}	

@@ -33,8 +33,6 @@ namespace WindowsApplication1
 				if (this.form.Button3.Text == "Stop")
 				{
 					this.form.Button3.PerformClick();
-					// The listener thread leaves Receive only when one more datagram arrives.
-					this.Send(0);
 					this.PumpUntil(() => !Listening(this.listenPort));
 				}
 				this.form.Hide();
@@ -157,6 +155,11 @@ namespace WindowsApplication1
 			this.form.Button3.PerformClick();
 			Assert.Equal("Start", this.form.Button3.Text);
 			Assert.True(this.form.txtSource.Enabled && this.form.txtIp.Enabled && this.form.txtPort.Enabled);
+			// Stop frees the port at once, so Start on it again relays.
+			this.PumpUntil(() => !Listening(this.listenPort));
+			this.form.Button3.PerformClick();
+			this.PumpUntil(() => Listening(this.listenPort));
+			Assert.Equal(new[] { 0 }, this.Burst(1, 1));
 		}
 
 		[Fact]
@@ -180,6 +183,20 @@ namespace WindowsApplication1
 				Assert.Equal(sent / second + " packets per secounds", this.form.Label5.Text);
 				Assert.Equal(peaks[second - 1], this.form.Label4.Text);
 			}
+			// 4200 datagrams of 65,000 bytes over three seconds, as a few minutes at 10 Mbps give,
+			// bring the total past 2^31 bits.
+			for (int i = 0; i < 4200; i++)
+			{
+				this.Send(i, 65000);
+				this.Receive();
+				if (i % 1400 == 1399)
+				{
+					Thread.Sleep(50);
+					this.NextTick();
+				}
+			}
+			long bits = 3 * 64 * 4096 + 4200L * 520000;
+			Assert.Equal(bits / int.Parse(this.form.Label3.Text.Split(' ')[0]) / 1024 + " kbps (average)", this.form.Label2.Text);
 		}
 
 		[Fact]
@@ -225,7 +242,7 @@ namespace WindowsApplication1
 		}
 
 		[Fact]
-		public void NonNumericPortListensWhereTheSystemPicksAndAnEmptyDropCountDropsNothing()
+		public void NonNumericPortListensWhereTheSystemPicksAndEmptyDropFieldsDropNothing()
 		{
 			string[] before = Sockets();
 			this.Start("x");
@@ -234,6 +251,7 @@ namespace WindowsApplication1
 			string listener = Sockets().Except(before).Single(s => s.StartsWith("00000000:"));
 			this.listenPort = Convert.ToInt32(listener.Substring(9, 4), 16);
 			this.form.TextBox1.Text = "";
+			this.form.TextBox3.Text = "";
 			this.form.Button2.PerformClick();
 			this.PumpUntil(() => this.form.Button2.Enabled);
 			Assert.Equal(new[] { 0, 1, 2 }, this.Burst(3, 3));
@@ -244,36 +262,56 @@ namespace WindowsApplication1
 		[Fact]
 		public void ProgramStaysUpAndClosingItsWindowWhileListeningEndsTheProcess()
 		{
+			int redirect = FreePort();
 			string exe = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Form1Tests).Assembly.CodeBase).LocalPath), "../../../../src/bin/Debug/net48/WindowsApplication1.exe"));
 			using (Process manager = Process.Start("openbox"))
-			using (Process program = Process.Start("mono", exe))
 			{
-				try
+				// The window manager is up before the program starts: started together, openbox at
+				// times fails to open the display.
+				this.PumpUntil(() => Run("wmctrl", "-m") != "");
+				using (Process program = Process.Start("mono", exe))
 				{
-					this.PumpUntil(() => Run("xdotool", "search --name \"UDP Test\" windowactivate --sync getactivewindow") != "");
-					// Tab follows TabIndex from Drop, once the window has settled: five to Port, one
-					// more to Redirect to.
-					Thread.Sleep(500);
-					Run("xdotool", "key --delay 100 Tab Tab Tab Tab Tab Tab");
-					Run("xdotool", "type --delay 50 127.0.0.1");
-					Run("xdotool", "key --delay 100 Tab Tab");
-					Run("xdotool", "type --delay 50 " + FreePort());
-					Run("xdotool", "key --delay 100 shift+Tab shift+Tab shift+Tab");
-					Run("xdotool", "type --delay 50 " + this.listenPort);
-					Run("xdotool", "key --delay 100 Tab Tab space");
-					this.PumpUntil(() => Listening(this.listenPort));
-					Thread.Sleep(1000);
-					Assert.False(program.HasExited);
-					Run("wmctrl", "-c \"UDP Test\"");
-					Assert.True(program.WaitForExit(5000));
-				}
-				finally
-				{
-					if (!program.HasExited)
+					try
 					{
-						program.Kill();
+						this.PumpUntil(() => Run("xdotool", "search --name \"UDP Test\" windowactivate --sync getactivewindow") != "");
+						// Tab follows TabIndex from Drop, once the window has settled: five to Port, one
+						// more to Redirect to.
+						Thread.Sleep(500);
+						Run("xdotool", "key --delay 100 Tab Tab Tab Tab Tab Tab");
+						Run("xdotool", "type --delay 50 127.0.0.1");
+						Run("xdotool", "key --delay 100 Tab Tab");
+						Run("xdotool", "type --delay 50 " + redirect);
+						Run("xdotool", "key --delay 100 shift+Tab shift+Tab shift+Tab");
+						Run("xdotool", "type --delay 50 " + this.listenPort);
+						Run("xdotool", "key --delay 100 Tab Tab space");
+						this.PumpUntil(() => Listening(this.listenPort));
+						Thread.Sleep(1000);
+						Assert.False(program.HasExited);
+						// Nothing listens on the Redirect port, so a later Send is refused: the program
+						// shows why, and once that is read it frees the port and can start again.
+						Assert.Contains(Sockets(), s => s.EndsWith("0100007F:" + redirect.ToString("X4")));
+						this.Send(1);
+						Thread.Sleep(100);
+						this.Send(2);
+						this.PumpUntil(() => Run("xdotool", "search --name \"^WindowsApplication1$\"") != "");
+						Assert.False(program.HasExited);
+						Run("xdotool", "key Return");
+						this.PumpUntil(() => !Listening(this.listenPort));
+						this.PumpUntil(() => Run("xdotool", "search --name \"UDP Test\" windowactivate --sync getactivewindow") != "");
+						Thread.Sleep(500);
+						Run("xdotool", "key --delay 300 space space");
+						this.PumpUntil(() => Listening(this.listenPort));
+						Run("wmctrl", "-c \"UDP Test\"");
+						Assert.True(program.WaitForExit(5000));
 					}
-					manager.Kill();
+					finally
+					{
+						manager.Kill();
+						if (!program.HasExited)
+						{
+							program.Kill();
+						}
+					}
 				}
 			}
 		}
