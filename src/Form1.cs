@@ -690,7 +690,7 @@ namespace WindowsApplication1
 		private int _drop_c;
 		private int packet;
 		private int data;
-		private long d;
+		private long data_total;
 		private int p;
 		private DateTime time;
 		private int max;
@@ -781,24 +781,24 @@ namespace WindowsApplication1
 				this.data_0 = Convert.ToInt32(Math.Round((this.data_1 + this.data_2) / 2d));
 
 				//Calcul de max cousume
-				this.d = this.d + this.data_1;
+				this.data_total = this.data_total + this.data_1;
 				// These are whole seconds since the last reset, measured on time of day only.
 				long elapsed = DateAndTime.DateDiff(DateInterval.Second, this.time, DateAndTime.TimeOfDay, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);
 				Label3.Text = Convert.ToString(elapsed) + " secounds";
-				Label2.Text = Convert.ToString(Conversion.Fix((double)this.d / (double)elapsed / 1024d)) + " kbps (average)";
+				Label2.Text = Convert.ToString(Conversion.Fix((double)this.data_total / (double)elapsed / 1024d)) + " kbps (average)";
 
 				// For the first two seconds max and min stay at their start values, so the first
 				// partial samples after a reset are not recorded as peaks.
 				if (elapsed > 2)
 				{
-					int elap = Convert.ToInt32(Math.Round(this.data_0 / 1024d));
-					if (elap > this.max)
+					int kbps = Convert.ToInt32(Math.Round(this.data_0 / 1024d));
+					if (kbps > this.max)
 					{
-						this.max = elap;
+						this.max = kbps;
 					}
-					if (elap < this.min)
+					if (kbps < this.min)
 					{
-						this.min = elap;
+						this.min = kbps;
 					}
 				}
 				else
@@ -856,7 +856,7 @@ namespace WindowsApplication1
 		private void Button1_Click_1(object sender, EventArgs e)
 		{
 			//Reset variables
-			this.d = 0;
+			this.data_total = 0;
 			// p is set here, but nothing shown reads it.
 			this.p = 1;
 			this.packet = 0;
