@@ -785,7 +785,7 @@ namespace WindowsApplication1
 				// These are whole seconds since the last reset, measured on time of day only.
 				long elapsed = DateAndTime.DateDiff(DateInterval.Second, this.time, DateAndTime.TimeOfDay, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);
 				Label3.Text = Convert.ToString(elapsed) + " secounds";
-				Label2.Text = Convert.ToString(Conversion.Fix((double)this.data_total / (double)elapsed / 1024d)) + " kbps (average)";
+				Label2.Text = Convert.ToString(Conversion.Fix((double)this.data_total / elapsed / 1024d)) + " kbps (average)";
 
 				// For the first two seconds max and min stay at their start values, so the first
 				// partial samples after a reset are not recorded as peaks.
